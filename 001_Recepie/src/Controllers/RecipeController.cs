@@ -16,7 +16,6 @@ namespace Recepie.Controllers
             {
                 // The cookie exists, meaning the user has a saved session
                 string savedQuery = Request.Cookies["recipe_filters"]!;
-                searchTerm = "1";
                 Console.WriteLine(searchTerm);
             }
             else

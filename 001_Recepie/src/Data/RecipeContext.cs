@@ -4,6 +4,10 @@ namespace Recepie.Data
 {
     public class RecipeContext : DbContext
     {
+        public RecipeContext(DbContextOptions<RecipeContext> options) : base(options)
+        {
+        }
+
         public DbSet<Models.Recipe> Recipes { get; set; } = null!;
         public DbSet<Models.Ingredient> Ingredients { get; set; } = null!;
         public DbSet<Models.RecipeIngredientLink> RecipeIngredientLinks { get; set; } = null!;
