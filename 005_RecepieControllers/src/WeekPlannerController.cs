@@ -48,7 +48,7 @@ namespace Recepie.Controllers
 
             var weekPlan = new WeekPlan
             {
-                Name = planName,
+                PlanName = planName,
                 StartDate = startDate,
                 CreatedAt = DateTime.Now
             };
@@ -180,7 +180,7 @@ namespace Recepie.Controllers
         private async Task<List<Recipe>> GetSuggestedRecipesAsync(string? mainIngredient, string? bannedIngredients, string? requiredIngredients)
         {
             var query = _context.Recipes
-                .Include(r => r.RecipeIngredients)
+                .Include(r => r.RecipeIngredientLinks)
                 .ThenInclude(ri => ri.Ingredient)
                 .AsQueryable();
 
@@ -189,7 +189,7 @@ namespace Recepie.Controllers
             {
                 var searchTerms = GetIngredientSearchTerms(mainIngredient);
                 query = query.Where(r =>
-                    r.RecipeIngredients.Any(ri =>
+                    r.RecipeIngredientLinks.Any(ri =>
                         ri.Ingredient != null &&
                         ri.Ingredient.Name != null &&
                         searchTerms.Any(term => ri.Ingredient.Name.ToLower().Contains(term))));
@@ -203,7 +203,7 @@ namespace Recepie.Controllers
                     .ToList();
 
                 query = query.Where(r =>
-                    !r.RecipeIngredients.Any(ri =>
+                    !r.RecipeIngredientLinks.Any(ri =>
                         ri.Ingredient != null &&
                         ri.Ingredient.Name != null &&
                         banned.Any(b => ri.Ingredient.Name.ToLower().Contains(b))));
@@ -220,7 +220,7 @@ namespace Recepie.Controllers
                 foreach (var req in required)
                 {
                     query = query.Where(r =>
-                        r.RecipeIngredients.Any(ri =>
+                        r.RecipeIngredientLinks.Any(ri =>
                             ri.Ingredient != null &&
                             ri.Ingredient.Name != null &&
                             ri.Ingredient.Name.ToLower().Contains(req)));

@@ -9,6 +9,16 @@ public class RecipeContext : DbContext
     public DbSet<Ingredient> Ingredients { get; set; }
     public DbSet<RecipeIngredientLink> RecipeIngredientLinks { get; set; }
     public DbSet<RecipeStep> RecipeSteps { get; set; }
+    public DbSet<WeekPlan> WeekPlans { get; set; }
+    public DbSet<DayPlan> DayPlans { get; set; }
+
+    // Set by Program from the site's settings
+    public static string ConnectionString { get; set; } = "";
+
+    protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder)
+    {
+        optionsBuilder.UseMySql(ConnectionString, new MariaDbServerVersion(new Version(10, 11)));
+    }
 
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {
