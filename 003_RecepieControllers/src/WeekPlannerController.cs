@@ -93,9 +93,7 @@ namespace Recepie.Controllers
             var newPlan = new WeekPlan();
             int offset = 0;
 
-            // Enum.GetValues<DayOfWeek>() yields Sunday first, so the day dated startDate is
-            // labelled Sunday and each later date is labelled one day further on, whatever weekday
-            // startDate really is.
+            // Seven days from startDate, each labelled with its own date's weekday.
             foreach (var dayOfWeek in Enum.GetValues<DayOfWeek>())
             {
                 DateTime dayDate = startDate.Date.AddDays(offset++);
@@ -113,7 +111,7 @@ namespace Recepie.Controllers
                 newPlan.DayPlans.Add(new DayPlan
                 {
                     Date = dayDate,
-                    DayOfWeek = dayOfWeek,
+                    DayOfWeek = dayDate.DayOfWeek,
                     AvailableMeals = availableMeals,
                     LastEaten = fetchedRecipeList.Any() ? fetchedRecipeList[0].LastEaten : default
 
@@ -246,10 +244,9 @@ namespace Recepie.Controllers
                     // LastEaten.
                     if (fetchedRecipeList.Any())
                     {
-                        day.RecipeId = fetchedRecipeList[new Random().Next(fetchedRecipeList.Count)].Id;
-                        // LastEaten comes from the first match, which may not be the recipe chosen
-                        // on the line above.
-                        day.LastEaten = fetchedRecipeList[0].LastEaten;
+                        var picked = fetchedRecipeList[new Random().Next(fetchedRecipeList.Count)];
+                        day.RecipeId = picked.Id;
+                        day.LastEaten = picked.LastEaten;
                     }
                 }
 
