@@ -3,6 +3,7 @@ using System.Net;
 using System.Text.RegularExpressions;
 using Microsoft.EntityFrameworkCore;
 using S002::Recepie.Data;
+using S002::Recepie.Models;
 using Xunit;
 
 namespace Recepie.Tests;
@@ -10,9 +11,11 @@ namespace Recepie.Tests;
 // Site 002 on the MariaDB database recepie_test, emptied once for this class; each test uses names of its own
 public class Site002 : Site<S002::Program>
 {
-    public Site002() : base("Server=localhost;Port=3306;Database=recepie_test;User=recepie;Password=recepie")
+    private const string TestDatabase = "Server=localhost;Port=3306;Database=recepie_test;User=recepie;Password=recepie";
+
+    public Site002() : base(TestDatabase)
     {
-        RecipeContext.ConnectionString = "Server=localhost;Port=3306;Database=recepie_test;User=recepie;Password=recepie";
+        RecipeContext.ConnectionString = TestDatabase;
         using var context = new RecipeContext();
         context.Database.EnsureDeleted();
     }
@@ -46,10 +49,10 @@ public class Site002Tests : IClassFixture<Site002>
         return Regex.Matches(page, "name=\"dayPlanId\" value=\"(\\d+)\"").Select(m => m.Groups[1].Value).ToList();
     }
 
-    private async Task<int?> RecipeOfDay(string dayPlanId)
+    private static async Task<DayPlan> StoredDay(string dayPlanId)
     {
         using var context = new RecipeContext();
-        return (await context.DayPlans.FindAsync(int.Parse(dayPlanId)))!.RecipeId;
+        return (await context.DayPlans.FindAsync(int.Parse(dayPlanId)))!;
     }
 
     [Fact]
@@ -204,7 +207,7 @@ public class Site002Tests : IClassFixture<Site002>
         await client.PostAsync("/WeekPlanner/UpdateDayPlan", ("DayPlanId", monday), ("SelectedMainIngredient", "Pasta"),
             ("BannedIngredients", "suggestnut"), ("RequiredIngredients", "suggestbasil"));
 
-        var page = await client.GetStringAsync($"/WeekPlanner/ConfigureDay?weekPlanId={await WeekPlanId(monday)}&dayOfWeek=Monday");
+        var page = await client.GetStringAsync($"/WeekPlanner/ConfigureDay?weekPlanId={(await StoredDay(monday)).WeekPlanId}&dayOfWeek=Monday");
         await client.PostAsync("/WeekPlanner/UpdateDayPlan", ("DayPlanId", monday), ("SelectedMainIngredient", "Pasta"),
             ("BannedIngredients", "suggestnut"), ("RequiredIngredients", "suggestbasil"), ("SelectedRecipeId", $"{fits}"));
 
@@ -212,7 +215,7 @@ public class Site002Tests : IClassFixture<Site002>
         Assert.DoesNotContain("Banned penne", page);
         Assert.DoesNotContain("Plain spaghetti", page);
         Assert.DoesNotContain("Basil rice", page);
-        Assert.Equal(fits, await RecipeOfDay(monday));
+        Assert.Equal(fits, (await StoredDay(monday)).RecipeId);
     }
 
     [Fact]
@@ -227,12 +230,6 @@ public class Site002Tests : IClassFixture<Site002>
 
         await client.PostAsync("/WeekPlanner/RandomizeRecipe", ("dayPlanId", days[1]));
 
-        Assert.Equal(second, await RecipeOfDay(days[1]));
-    }
-
-    private static async Task<int> WeekPlanId(string dayPlanId)
-    {
-        using var context = new RecipeContext();
-        return (await context.DayPlans.FindAsync(int.Parse(dayPlanId)))!.WeekPlanId;
+        Assert.Equal(second, (await StoredDay(days[1])).RecipeId);
     }
 }
