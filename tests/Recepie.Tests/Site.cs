@@ -54,4 +54,11 @@ public static class Pages
         Assert.Contains("Privacy Policy", await client.GetStringAsync("/Home/Privacy"));
         Assert.Contains("An error occurred", await client.GetStringAsync("/Home/Error"));
     }
+
+    // The page names the one recipe and not the other
+    public static void AssertShowsOnly(string page, string shown, string hidden)
+    {
+        Assert.Contains(shown, page);
+        Assert.DoesNotContain(hidden, page);
+    }
 }

@@ -56,10 +56,8 @@ public class Site001Tests
         var fish = await client.GetStringAsync("/Recipe?searchTerm=Fish");
         var pasta = await client.GetStringAsync("/Recipe?searchTerm=Pasta");
 
-        Assert.Contains("Fish soup", fish);
-        Assert.DoesNotContain("Pasta", fish);
-        Assert.Contains("Pasta", pasta);
-        Assert.DoesNotContain("Fish soup", pasta);
+        Pages.AssertShowsOnly(fish, "Fish soup", "Pasta");
+        Pages.AssertShowsOnly(pasta, "Pasta", "Fish soup");
     }
 
     [Fact]

@@ -72,14 +72,10 @@ public class Site002Tests : IClassFixture<Site002>
         var exclude = await client.GetStringAsync("/Recipe?searchTerm=listed&excludeIngredients=listbasil");
         var category = await client.GetStringAsync("/Recipe?searchTerm=listed&category=starter");
 
-        Assert.Contains("Listed pasta", search);
-        Assert.DoesNotContain("Listed soup", search);
-        Assert.Contains("Listed soup", include);
-        Assert.DoesNotContain("Listed pasta", include);
-        Assert.Contains("Listed soup", exclude);
-        Assert.DoesNotContain("Listed pasta", exclude);
-        Assert.Contains("Listed soup", category);
-        Assert.DoesNotContain("Listed pasta", category);
+        Pages.AssertShowsOnly(search, "Listed pasta", "Listed soup");
+        Pages.AssertShowsOnly(include, "Listed soup", "Listed pasta");
+        Pages.AssertShowsOnly(exclude, "Listed soup", "Listed pasta");
+        Pages.AssertShowsOnly(category, "Listed soup", "Listed pasta");
     }
 
     [Fact]

@@ -63,14 +63,10 @@ public class Site004Tests
         var exclude = await client.GetStringAsync("/Recipe?excludeIngredients=chicken");
         var category = await client.GetStringAsync("/Recipe?category=Dinner");
 
-        Assert.Contains("Chicken curry", search);
-        Assert.DoesNotContain("Fried rice", search);
-        Assert.Contains("Fried rice", include);
-        Assert.DoesNotContain("Chicken curry", include);
-        Assert.Contains("Fried rice", exclude);
-        Assert.DoesNotContain("Chicken curry", exclude);
-        Assert.Contains("Chicken curry", category);
-        Assert.DoesNotContain("Fried rice", category);
+        Pages.AssertShowsOnly(search, "Chicken curry", "Fried rice");
+        Pages.AssertShowsOnly(include, "Fried rice", "Chicken curry");
+        Pages.AssertShowsOnly(exclude, "Fried rice", "Chicken curry");
+        Pages.AssertShowsOnly(category, "Chicken curry", "Fried rice");
     }
 
     [Fact]
