@@ -3,6 +3,7 @@ using System.Net;
 using System.Text.RegularExpressions;
 using Microsoft.Extensions.DependencyInjection;
 using S001::Recepie.Data;
+using S001::Recepie.Models;
 using Xunit;
 
 namespace Recepie.Tests;
@@ -45,19 +46,43 @@ public class Site001Tests
     }
 
     [Fact]
-    public async Task TitleSearchFindsOnlyMatchingRecipesOnEveryRequestWithTheCookie()
+    public async Task TitleSearchFindsOnlyMatchingRecipesAndTheCookieKeepsItForTheListWithoutQuery()
     {
         using var site = NewSite();
         var client = site.Client();
         await CreateRecipe(client, "Fish soup");
         await CreateRecipe(client, "Pasta");
-        Assert.Contains("Fish soup", await client.GetStringAsync("/Recipe"));
 
         var fish = await client.GetStringAsync("/Recipe?searchTerm=Fish");
+        var kept = await client.GetStringAsync("/Recipe");
         var pasta = await client.GetStringAsync("/Recipe?searchTerm=Pasta");
+        var cleared = await client.GetStringAsync("/Recipe?searchTerm=");
 
         Pages.AssertShowsOnly(fish, "Fish soup", "Pasta");
+        Pages.AssertShowsOnly(kept, "Fish soup", "Pasta");
         Pages.AssertShowsOnly(pasta, "Pasta", "Fish soup");
+        Assert.Contains("Fish soup", cleared);
+        Assert.Contains("Pasta", cleared);
+    }
+
+    [Fact]
+    public async Task IndexFiltersByIncludedAndExcludedIngredientsAndCategory()
+    {
+        using var site = NewSite();
+        var client = site.Client();
+        var soup = await CreateRecipe(client, "Fish soup");
+        var pasta = await CreateRecipe(client, "Pasta");
+        var cod = new Ingredient { Name = "Cod" };
+        await Change(site, c => c.Ingredients.Add(cod));
+        await Change(site, c =>
+        {
+            c.RecipeIngredientLinks.Add(new() { RecipeId = soup, IngredientId = cod.Id });
+            c.Recipes.Find(pasta)!.Description = "Italian dinner";
+        });
+
+        Pages.AssertShowsOnly(await client.GetStringAsync("/Recipe?includeIngredients=cod"), "Fish soup", "Pasta");
+        Pages.AssertShowsOnly(await client.GetStringAsync("/Recipe?excludeIngredients=COD"), "Pasta", "Fish soup");
+        Pages.AssertShowsOnly(await client.GetStringAsync("/Recipe?category=italian"), "Pasta", "Fish soup");
     }
 
     [Fact]

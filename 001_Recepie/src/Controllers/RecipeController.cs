@@ -14,17 +14,18 @@ namespace Recepie.Controllers
             Console.WriteLine("yes");
             if (Request.Cookies.ContainsKey("recipe_filters"))
             {
-                // The cookie exists, meaning the user has a saved session
+                // The cookie exists, meaning the user has a saved session: its filters stand when the query gives none
                 string savedQuery = Request.Cookies["recipe_filters"]!;
+                if (Request.Query.Count == 0)
+                {
+                    var saved = savedQuery.Split('|').Select(Uri.UnescapeDataString).ToArray();
+                    (searchTerm, includeIngredients, excludeIngredients, category) = (saved[0], saved[1], saved[2], saved[3]);
+                }
                 Console.WriteLine(searchTerm);
             }
             else
             {
-                // The cookie doesn't exist, clear the filters
-                searchTerm = "";
-                includeIngredients = "";
-                excludeIngredients = "";
-                category = "";
+                // The cookie doesn't exist: the filters are the query's alone
                 Console.WriteLine("nexiste pas");
             }
 
@@ -49,6 +50,35 @@ namespace Recepie.Controllers
             {
                 recipesQuery = recipesQuery.Where(r => r.Title.Contains(searchTerm));
             }
+
+            if (!string.IsNullOrEmpty(includeIngredients))
+            {
+                foreach (var inc in includeIngredients.Split(',').Select(i => i.Trim().ToLower()))
+                {
+                    recipesQuery = recipesQuery.Where(r => _context.Ingredients.Any(i =>
+                        i.Name.ToLower().Contains(inc) && i.RecipeIngredientLinks.Any(ril => ril.RecipeId == r.Id)));
+                }
+            }
+
+            if (!string.IsNullOrEmpty(excludeIngredients))
+            {
+                var excList = excludeIngredients.Split(',').Select(i => i.Trim().ToLower()).ToList();
+                recipesQuery = recipesQuery.Where(r => !_context.Ingredients.Any(i =>
+                    excList.Any(exc => i.Name.ToLower().Contains(exc)) && i.RecipeIngredientLinks.Any(ril => ril.RecipeId == r.Id)));
+            }
+
+            if (!string.IsNullOrEmpty(category))
+            {
+                string cat = category.ToLower();
+                recipesQuery = recipesQuery.Where(r =>
+                    (r.Difficulty ?? "").ToLower().Contains(cat) ||
+                    (r.Description ?? "").ToLower().Contains(cat));
+            }
+
+            ViewBag.SearchTerm = searchTerm;
+            ViewBag.IncludeIngredients = includeIngredients;
+            ViewBag.ExcludeIngredients = excludeIngredients;
+            ViewBag.Category = category;
 
             // Execute the query
             return View(await recipesQuery.ToListAsync());
