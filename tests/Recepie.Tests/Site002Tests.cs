@@ -137,6 +137,20 @@ public class Site002Tests : IClassFixture<Site002>
     }
 
     [Fact]
+    public async Task EditWithIngredientsThatAreNotJsonKeepsTheStoredIngredientsAndSteps()
+    {
+        var id = await CreateRecipe("Kept curry", Ingredients("keptlamb"), "Kept step");
+
+        var response = await client.PostFormAsync($"/Recipe/Edit/{id}", $"/Recipe/Edit/{id}", ("Id", $"{id}"), ("Title", "Kept curry"),
+            ("Ingredients", "keptlamb, keptrice"), ("steps", "New step"));
+
+        var page = await client.GetStringAsync($"/Recipe/Details/{id}");
+        Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
+        Assert.Contains("keptlamb", page);
+        Assert.Contains("Kept step", page);
+    }
+
+    [Fact]
     public async Task DeleteAsksThenRemovesTheRecipe()
     {
         var id = await CreateRecipe("Deleted cake", Ingredients("deletedflour"), "Mix");

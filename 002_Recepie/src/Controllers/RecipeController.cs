@@ -105,6 +105,8 @@ public async Task<IActionResult> Create([Bind("Id,Title,Description,Difficulty,U
 
     if (ModelState.IsValid)
     {
+        // The recipe, its ingredients and its steps are stored together or not at all
+        await using var transaction = await _context.Database.BeginTransactionAsync();
         _context.Add(recipe);
         await _context.SaveChangesAsync();
 
@@ -189,6 +191,7 @@ public async Task<IActionResult> Create([Bind("Id,Title,Description,Difficulty,U
         }
 
         await _context.SaveChangesAsync();
+        await transaction.CommitAsync();
         return RedirectToAction(nameof(Index));
     }
 
@@ -221,6 +224,9 @@ public async Task<IActionResult> Edit(int id, [Bind("Id,Title,Description,Diffic
     {
         try
         {
+            // The old ingredient links and steps go only when the new ones are stored
+            await using var transaction = await _context.Database.BeginTransactionAsync();
+
             // Update the recipe
             _context.Update(recipe);
             await _context.SaveChangesAsync();
@@ -308,6 +314,7 @@ public async Task<IActionResult> Edit(int id, [Bind("Id,Title,Description,Diffic
             }
 
             await _context.SaveChangesAsync();
+            await transaction.CommitAsync();
             return RedirectToAction(nameof(Index));
         }
         catch (Exception ex)
@@ -352,7 +359,8 @@ public async Task<IActionResult> Edit(int id, [Bind("Id,Title,Description,Diffic
     
     public async Task<IActionResult> GetImage(int recipeId)
 {
-    using var connection = new RecipeContext().Database.GetDbConnection();
+    using var context = new RecipeContext();
+    using var connection = context.Database.GetDbConnection();
     await connection.OpenAsync();
 
     // Ensure the table exists
@@ -387,7 +395,8 @@ public async Task<IActionResult> Edit(int id, [Bind("Id,Title,Description,Diffic
     [HttpGet]
     public async Task<IActionResult> HasImage(int recipeId)
 {
-    using var connection = new RecipeContext().Database.GetDbConnection();
+    using var context = new RecipeContext();
+    using var connection = context.Database.GetDbConnection();
     await connection.OpenAsync();
 
     using (var ensureCmd = connection.CreateCommand())
@@ -472,7 +481,8 @@ public async Task<IActionResult> Edit(int id, [Bind("Id,Title,Description,Diffic
     try {
         var result = new System.Text.StringBuilder();
         
-        using (var connection = new RecipeContext().Database.GetDbConnection())
+        using var context = new RecipeContext();
+        using (var connection = context.Database.GetDbConnection())
         {
             await connection.OpenAsync();
             result.AppendLine("<h2>Database Tables</h2>");
