@@ -113,11 +113,12 @@ public class Site004Tests
     }
 
     [Fact]
-    public async Task EditStoresTheChangeAndKeepsTheOwner()
+    public async Task EditStoresTheChangeAndKeepsTheOwnerCategoryAndImage()
     {
         var (site, client) = NewSite();
         using var _ = site;
-        var recipe = await Add(new Recipe { Title = "Soup", Description = "leek", Owner = "alice" });
+        var recipe = await Add(new Recipe { Title = "Soup", Description = "leek", Owner = "alice", Category = "Starter",
+            Image = new byte[] { 1 }, ImageContentType = "image/png", ImageFilePath = "/images/soup.png" });
 
         await client.PostFormAsync($"/Recipe/Edit/{recipe.Id}", $"/Recipe/Edit/{recipe.Id}",
             ("Id", $"{recipe.Id}"), ("Title", "Leek soup"), ("Description", "leek"));
@@ -125,6 +126,9 @@ public class Site004Tests
         var page = await client.GetStringAsync($"/Recipe/Details/{recipe.Id}");
         Assert.Contains("Leek soup", page);
         Assert.Contains("Owner: alice", page);
+        Assert.Contains("Leek soup", await client.GetStringAsync("/Recipe?category=Starter"));
+        Assert.Equal("image/png", (await client.GetAsync($"/Recipe/GetImage?recipeId={recipe.Id}")).Content.Headers.ContentType!.MediaType);
+        Assert.Contains("/images/soup.png", await client.GetStringAsync("/Recipe/Api"));
     }
 
     [Fact]

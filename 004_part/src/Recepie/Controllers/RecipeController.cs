@@ -10,7 +10,7 @@ public class RecipeController : Controller
     // GET: Recipe
     public async Task<IActionResult> Index(string searchTerm = "", string includeIngredients = "", string excludeIngredients = "", string category = "")
     {
-        var context = new AppDbContext();
+        using var context = new AppDbContext();
         
         // Start with all recipes
         IQueryable<Recipe> recipesQuery = context.Recipes;
@@ -76,7 +76,7 @@ public class RecipeController : Controller
     // GET: Recipe/Details/5
     public async Task<IActionResult> Details(int id)
     {
-        var context = new AppDbContext();
+        using var context = new AppDbContext();
         var recipe = await context.Recipes
             .Include(r => r.Comments)
             .FirstOrDefaultAsync(r => r.Id == id);
@@ -92,7 +92,7 @@ public class RecipeController : Controller
     // GET: Recipe/GetImage/5
     public async Task<IActionResult> GetImage(int recipeId)
     {
-        var context = new AppDbContext();
+        using var context = new AppDbContext();
         var recipe = await context.Recipes.FindAsync(recipeId);
         
         if (recipe == null)
@@ -113,7 +113,7 @@ public class RecipeController : Controller
     {
         try
         {
-            var context = new AppDbContext();
+            using var context = new AppDbContext();
             bool hasImage = await context.RecipeHasImage(recipeId);
             return Json(new { hasImage });
         }
@@ -138,7 +138,7 @@ public class RecipeController : Controller
     {
         if (ModelState.IsValid)
         {
-            var context = new AppDbContext();
+            using var context = new AppDbContext();
             
             context.Recipes.Add(recipe);
             await context.SaveChangesAsync();
@@ -150,7 +150,7 @@ public class RecipeController : Controller
     // GET: Recipe/Edit/5
     public async Task<IActionResult> Edit(int id)
     {
-        var context = new AppDbContext();
+        using var context = new AppDbContext();
         var recipe = await context.Recipes.FindAsync(id);
         if (recipe == null)
         {
@@ -173,7 +173,7 @@ public class RecipeController : Controller
         {
             try
             {
-                var context = new AppDbContext();
+                using var context = new AppDbContext();
                 
                 // Get the existing recipe to preserve owner information
                 var existingRecipe = await context.Recipes.AsNoTracking().FirstOrDefaultAsync(r => r.Id == id);
@@ -182,15 +182,20 @@ public class RecipeController : Controller
                     return NotFound();
                 }
                 
-                // Preserve the original owner
+                // Preserve the original owner and what the form does not post
                 recipe.Owner = existingRecipe.Owner;
+                recipe.Category = existingRecipe.Category;
+                recipe.Image = existingRecipe.Image;
+                recipe.ImageContentType = existingRecipe.ImageContentType;
+                recipe.ImageFilePath = existingRecipe.ImageFilePath;
+                recipe.LastEaten = existingRecipe.LastEaten;
                 
                 context.Update(recipe);
                 await context.SaveChangesAsync();
             }
             catch (DbUpdateConcurrencyException)
             {
-                var context = new AppDbContext();
+                using var context = new AppDbContext();
                 if (!await context.Recipes.AnyAsync(e => e.Id == recipe.Id))
                 {
                     return NotFound();
@@ -208,7 +213,7 @@ public class RecipeController : Controller
     // GET: Recipe/Delete/5
     public async Task<IActionResult> Delete(int id)
     {
-        var context = new AppDbContext();
+        using var context = new AppDbContext();
         var recipe = await context.Recipes.FindAsync(id);
         if (recipe == null)
         {
@@ -223,7 +228,7 @@ public class RecipeController : Controller
     [ValidateAntiForgeryToken]
     public async Task<IActionResult> DeleteConfirmed(int id)
     {
-        var context = new AppDbContext();
+        using var context = new AppDbContext();
         var recipe = await context.Recipes.FindAsync(id);
         if (recipe != null)
         {
@@ -240,7 +245,7 @@ public class RecipeController : Controller
     {
         try
         {
-            var context = new AppDbContext();
+            using var context = new AppDbContext();
             var recipes = await context.Recipes
                 .Select(r => new { 
                     r.Id, 
@@ -278,7 +283,7 @@ public class RecipeController : Controller
     // Reflection API to inspect the database
     public async Task<IActionResult> InspectDatabase()
     {
-        var context = new AppDbContext();
+        using var context = new AppDbContext();
         
         try
         {
@@ -288,12 +293,13 @@ public class RecipeController : Controller
             // Get table info using raw SQL
             var tables = new List<object>();
             
-            using (var connection = context.Database.GetDbConnection())
+            // The context owns its connection and closes it when the context is disposed
+            var connection = context.Database.GetDbConnection();
             {
                 await connection.OpenAsync();
                 
                 // Get tables in SQL Server
-                var tableCommand = connection.CreateCommand();
+                using var tableCommand = connection.CreateCommand();
                 tableCommand.CommandText = "SELECT TABLE_NAME FROM INFORMATION_SCHEMA.TABLES WHERE TABLE_TYPE = 'BASE TABLE'";
                 
                 var tableList = new List<string>();
@@ -308,7 +314,7 @@ public class RecipeController : Controller
                 // Get info about each table
                 foreach (var tableName in tableList)
                 {
-                    var columnCommand = connection.CreateCommand();
+                    using var columnCommand = connection.CreateCommand();
                     // Use parameterized queries to avoid SQL injection and syntax errors
                     columnCommand.CommandText = "SELECT COLUMN_NAME, DATA_TYPE, IS_NULLABLE FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = @TableName";
 
