@@ -18,7 +18,7 @@ namespace Recepie.Controllers
         // GET: /WeekPlanner
         public async Task<IActionResult> Index(DateTime? startDate = null)
         {
-            var weekStart = startDate ?? DateTime.Today.AddDays(-(int)DateTime.Today.DayOfWeek + 1); // Monday
+            var weekStart = startDate ?? DateTime.Today.AddDays(-(((int)DateTime.Today.DayOfWeek + 6) % 7)); // Monday
 
             var currentWeekPlan = await _context.WeekPlans
                 .Include(wp => wp.DayPlans.OrderBy(dp => dp.Date))
@@ -71,7 +71,7 @@ namespace Recepie.Controllers
 
             await _context.SaveChangesAsync();
 
-            return RedirectToAction(nameof(Index));
+            return RedirectToAction(nameof(Index), new { startDate });
         }
 
         // GET: Configure day plan
@@ -156,7 +156,7 @@ namespace Recepie.Controllers
                 using var rng = System.Security.Cryptography.RandomNumberGenerator.Create();
                 var randomBytes = new byte[4];
                 rng.GetBytes(randomBytes);
-                var randomIndex = Math.Abs(BitConverter.ToInt32(randomBytes, 0)) % notUsedRecipes.Count;
+                var randomIndex = (int)(BitConverter.ToUInt32(randomBytes, 0) % notUsedRecipes.Count);
                 var selectedRecipe = notUsedRecipes[randomIndex];
                 dayPlan.RecipeId = selectedRecipe.Id;
                 await _context.SaveChangesAsync();
