@@ -122,7 +122,8 @@ namespace Recepie.Controllers
 
             await _context.SaveChangesAsync();
 
-            return RedirectToAction(nameof(Index));
+            var weekPlan = await _context.WeekPlans.FindAsync(dayPlan.WeekPlanId);
+            return RedirectToAction(nameof(Index), new { startDate = weekPlan?.StartDate });
         }
 
         // POST: Randomize recipe for a day
@@ -162,7 +163,7 @@ namespace Recepie.Controllers
                 await _context.SaveChangesAsync();
             }
 
-            return RedirectToAction(nameof(Index));
+            return RedirectToAction(nameof(Index), new { startDate = weekPlan?.StartDate });
         }
 
         private async Task<List<string>> GetMainIngredientsAsync()
