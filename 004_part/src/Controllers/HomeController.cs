@@ -1,8 +1,8 @@
 using System.Diagnostics;
 using Microsoft.AspNetCore.Mvc;
-using _.Models;
+using Recepie.Models;
 
-namespace _.Controllers;
+namespace Recepie.Controllers;
 
 public class HomeController : Controller
 {
