@@ -152,10 +152,10 @@ namespace Recepie.Controllers
             {
                 // Randomly select a recipe from the matching ones
                 var randomIndex = RandomNumberGenerator.GetInt32(0, recipes.Count);
-                var owner = recipes[randomIndex];
+                var selectedRecipe = recipes[randomIndex];
 
                 // Return the recipe ID instead of saving it
-                return Ok(new { recipeId = owner.Id, isTemporary = true });
+                return Ok(new { recipeId = selectedRecipe.Id, isTemporary = true });
             }
 
             return Ok(new { recipeId = (int?)null, isTemporary = false });

@@ -88,7 +88,6 @@ namespace Recepie.Controllers
                 "carrot", "spinach", "broccoli", "olive oil", "potato",
                 "egg", "lemon", "basil", "butter", "yogurt"
             };
-            var dayLimit = 4;
 
             var newPlan = new WeekPlan();
             int offset = 0;
@@ -193,7 +192,7 @@ namespace Recepie.Controllers
                     targetDay.IsCooking = model.IsCooking;
                     // Turning cooking off also clears the recipe so a non-cooking day never keeps
                     // one.
-                    targetDay.RecipeId = model.IsCooking ? model.RecipeId : (int?)null;
+                    targetDay.RecipeId = model.IsCooking ? model.RecipeId : null;
 
                     HttpContext.Session.SetString(
                         Recepie.Services.RecipeSessionService.WeekPlanKey,
